@@ -27,6 +27,12 @@ enum { ASB_NO_RESPONSE = 0x1, ASB_PRINT_SUCCESS = 0x2, ASB_DRAWER_KICK = 0x4, AS
 /* OpenType, PrintSmartLabelMode */
 enum { TYPE_PRINTER = 1 };
 enum { MODE_MARK = 0, MODE_GAP = 1 };
+/* CounterIndex (1..COUNTERS), PrinterId, Drawer, Pulse, Feature, PropertyId (1..PROPERTIES) */
+enum { LABEL = 1, FEED = 2, CUT = 3, DRAWER = 4, COUNTERS = 4, TOTAL = 0x80 };
+enum { MAKER = 1, MODEL = 2 };
+enum { DRAWER_1 = 1, DRAWER_2 = 2, PULSE_100 = 1, PULSE_200 = 2 };
+enum { FEATURE_FEED = 1, FEATURE_CUT = 2 };
+enum { PRINT_SPEED = 1, PRINT_DENSITY = 2, PROPERTIES = 2 };
 
 typedef int (*FncCbStatus)(uint32_t status);
 
@@ -37,6 +43,8 @@ typedef struct Printer
     int off;             /* powered off */
     uint32_t mode;       /* smart label mode */
     int lock;            /* handle that holds the lock, 0: free */
+    int32_t counter[COUNTERS + 1], total[COUNTERS + 1];
+    int32_t property[PROPERTIES + 1];
     struct Printer *next;
 } Printer;
 
@@ -82,6 +90,51 @@ static int leave(int err)
 static uint32_t status(const Printer *p)
 {
     return p->asb | (p->off ? ASB_OFF_LINE | ASB_NO_RESPONSE : 0);
+}
+
+/* The printer's status changed: releases the mutex, then calls every callback registered on
+ * the printer with the new status. */
+static int changed(Printer *p, int err)
+{
+    uint32_t asb = status(p);
+    int n = 0;
+    for (Handle *h = handles; h; h = h->next) { n += h->printer == p && h->callback; }
+    FncCbStatus *calls = malloc((n + 1) * sizeof *calls);
+    n = 0;
+    for (Handle *h = handles; h; h = h->next)
+    {
+        if (h->printer == p && h->callback) { calls[n++] = h->callback; }
+    }
+    pthread_mutex_unlock(&mu);
+    for (int i = 0; i < n; i++) { calls[i](asb); }
+    free(calls);
+    return err;
+}
+
+static void count(Printer *p, int index, int32_t n)
+{
+    p->counter[index] += n;
+    p->total[index] += n;
+}
+
+/* Copies a reply of len bytes into out, cut to *outLen; nothing without a reply area. */
+static void reply(const void *data, uint32_t len, uint32_t *outLen, uint8_t *out, int readFlag)
+{
+    if (!readFlag || !out) { *outLen = 0; return; }
+    if (len < *outLen) { *outLen = len; }
+    memcpy(out, data, *outLen);
+}
+
+/* Splits a line "<decimal key>=<value>" of a file; 0: malformed, -1: empty line. */
+static int pair(char *line, long *key, char **value)
+{
+    line[strcspn(line, "\r\n")] = 0;
+    if (!*line) { return -1; }
+    char *eq = strchr(line, '='), *end;
+    if (!eq || eq == line) { return 0; }
+    *key = strtol(line, &end, 10);
+    *value = eq + 1;
+    return end == eq;
 }
 
 /* ---[Library]--- */
@@ -135,6 +188,8 @@ int OpenPrinterMonitor(int type, const char *name)
         p = calloc(1, sizeof *p);
         p->name = strdup(name);
         p->mode = MODE_MARK;
+        p->property[PRINT_SPEED] = 4;
+        p->property[PRINT_DENSITY] = 2;
         p->next = printers;
         printers = p;
     }
@@ -222,5 +277,215 @@ int UnlockPrinter(int id)
     if (h->printer->lock != id) { return leave(ERR_PARAM); }
     h->printer->lock = 0;
     pthread_cond_broadcast(&unlocked);
+    return leave(SUCCESS);
+}
+
+int DirectIO(int id, uint32_t cmdLen, const uint8_t *cmd, uint32_t *outLen, uint8_t *out,
+             uint32_t timeout, int readFlag, uint8_t option)
+{
+    (void)timeout; (void)option;
+    Handle *h;
+    int err = enter(id, 1, &h);
+    if (err) { return err; }
+    if (cmdLen > 0 && !cmd) { return leave(ERR_PARAM); }
+    reply(cmd, cmdLen, outLen, out, readFlag); /* loopback */
+    return leave(SUCCESS);
+}
+
+int DirectCommand(int id, const char *name, const char *readType, uint32_t *outLen, uint8_t *out,
+                  uint32_t timeout, int readFlag)
+{
+    (void)readType; (void)timeout;
+    Handle *h;
+    int err = enter(id, 1, &h);
+    if (err) { return err; }
+    if (!name || !*name) { return leave(ERR_PARAM); }
+    char text[16];
+    const char *answer = text;
+    if (strcmp(name, "MODEL") == 0) { answer = h->printer->name; }
+    else if (strcmp(name, "STATUS") == 0) { snprintf(text, sizeof text, "%08X", status(h->printer)); }
+    else { return leave(ERR_NOT_SUPPORT); }
+    reply(answer, (uint32_t)strlen(answer), outLen, out, readFlag);
+    return leave(SUCCESS);
+}
+
+int ResetPrinter(int id)
+{
+    Handle *h;
+    int err = enter(id, 1, &h);
+    if (err) { return err; }
+    h->printer->asb &= ~(uint32_t)(ASB_DRAWER_KICK | ASB_PRINT_SUCCESS);
+    h->printer->mode = MODE_MARK;
+    return changed(h->printer, SUCCESS);
+}
+
+int PowerOff(int id)
+{
+    Handle *h;
+    int err = enter(id, 0, &h);
+    if (err) { return err; }
+    h->printer->off = 1;
+    return changed(h->printer, SUCCESS);
+}
+
+int SetCallback(int id, FncCbStatus callback)
+{
+    Handle *h;
+    int err = enter(id, 0, &h);
+    if (err) { return err; }
+    h->callback = callback;
+    uint32_t asb = status(h->printer);
+    pthread_mutex_unlock(&mu);
+    callback(asb);
+    return SUCCESS;
+}
+
+int CancelCallback(int id)
+{
+    Handle *h;
+    int err = enter(id, 0, &h);
+    if (err) { return err; }
+    if (!h->callback) { return leave(ERR_PARAM); }
+    h->callback = NULL;
+    return leave(SUCCESS);
+}
+
+/* ---[Counter and capability]--- */
+
+int GetPrnCounter(int id, uint16_t index, int32_t *value)
+{
+    Handle *h;
+    int err = enter(id, 0, &h);
+    if (err) { return err; }
+    int i = index & ~TOTAL;
+    if (i < 1 || i > COUNTERS) { return leave(ERR_PARAM); }
+    *value = (index & TOTAL) ? h->printer->total[i] : h->printer->counter[i];
+    return leave(SUCCESS);
+}
+
+int SetPrnCounter(int id, uint16_t index)
+{
+    Handle *h;
+    int err = enter(id, 0, &h);
+    if (err) { return err; }
+    if (index < 1 || index > COUNTERS) { return leave(ERR_PARAM); }
+    h->printer->counter[index] = 0;
+    return leave(SUCCESS);
+}
+
+int GetCapability(int id, uint8_t *typeId, uint8_t *font, uint8_t *exrom, uint8_t *special)
+{
+    Handle *h;
+    int err = enter(id, 0, &h);
+    if (err) { return err; }
+    *typeId = 0x65;
+    *font = 0x01;
+    *exrom = 0x02;
+    *special = 0x03;
+    return leave(SUCCESS);
+}
+
+int GetPrnCapability(int id, uint8_t which, uint8_t *len, uint8_t *data)
+{
+    Handle *h;
+    int err = enter(id, 0, &h);
+    if (err) { return err; }
+    const char *answer = which == MAKER ? "ALVIRIO" : which == MODEL ? h->printer->name : NULL;
+    if (!answer) { return leave(ERR_NOT_SUPPORT); }
+    size_t n = strlen(answer);
+    if (n < *len) { *len = (uint8_t)n; }
+    memcpy(data, answer, *len);
+    return leave(SUCCESS);
+}
+
+/* ---[ExtendedControl]--- */
+
+int OpenDrawer(int id, uint8_t drawer, uint8_t pulse)
+{
+    Handle *h;
+    int err = enter(id, 1, &h);
+    if (err) { return err; }
+    if ((drawer != DRAWER_1 && drawer != DRAWER_2) || (pulse != PULSE_100 && pulse != PULSE_200))
+    {
+        return leave(ERR_PARAM);
+    }
+    h->printer->asb |= ASB_DRAWER_KICK;
+    count(h->printer, DRAWER, 1);
+    return changed(h->printer, SUCCESS);
+}
+
+int ControlFeature(int id, uint8_t feature, int32_t arg1, int32_t arg2)
+{
+    (void)arg2;
+    Handle *h;
+    int err = enter(id, 1, &h);
+    if (err) { return err; }
+    if (feature == FEATURE_FEED)
+    {
+        if (arg1 < 1) { return leave(ERR_PARAM); }
+        count(h->printer, FEED, arg1);
+    }
+    else if (feature == FEATURE_CUT) { count(h->printer, CUT, 1); }
+    else { return leave(ERR_NOT_SUPPORT); }
+    return leave(SUCCESS);
+}
+
+/* A settings file: lines "<property id>=<decimal value>", applied all or none. */
+int SendDataFile(int id, const char *path)
+{
+    Handle *h;
+    int err = enter(id, 1, &h);
+    if (err) { return err; }
+    FILE *f = path ? fopen(path, "r") : NULL;
+    if (!f) { return leave(ERR_NOT_FOUND); }
+    int32_t values[PROPERTIES + 1];
+    memcpy(values, h->printer->property, sizeof values);
+    char line[256], *value, *end;
+    long key;
+    while (!err && fgets(line, sizeof line, f))
+    {
+        int kind = pair(line, &key, &value);
+        if (kind < 0) { continue; }
+        long v = strtol(value, &end, 10);
+        if (!kind || key < 1 || key > PROPERTIES || !*value || *end) { err = ERR_PARAM; }
+        else { values[key] = (int32_t)v; }
+    }
+    fclose(f);
+    if (!err) { memcpy(h->printer->property, values, sizeof values); }
+    return leave(err);
+}
+
+/* Checks devmode and id of a property call; answers the property's index or an error. */
+static int property(const void *devmode, uint8_t which)
+{
+    return devmode || which < 1 || which > PROPERTIES ? ERR_NOT_SUPPORT : which;
+}
+
+int GetProperty(int id, const void *devmode, uint8_t which, uint8_t *data, uint32_t *size)
+{
+    Handle *h;
+    int err = enter(id, 0, &h);
+    if (err) { return err; }
+    int i = property(devmode, which);
+    if (i < 0) { return leave(i); }
+    if (data)
+    {
+        if (*size < 4) { return leave(ERR_PARAM); }
+        uint32_t v = (uint32_t)h->printer->property[i];
+        for (int b = 0; b < 4; b++) { data[b] = (uint8_t)(v >> (8 * b)); }
+    }
+    *size = 4;
+    return leave(SUCCESS);
+}
+
+int SetProperty(int id, const void *devmode, uint8_t which, const uint8_t *data, uint32_t *size)
+{
+    Handle *h;
+    int err = enter(id, 1, &h);
+    if (err) { return err; }
+    int i = property(devmode, which);
+    if (i < 0) { return leave(i); }
+    if (!data || *size != 4) { return leave(ERR_PARAM); }
+    h->printer->property[i] = (int32_t)(data[0] | data[1] << 8 | data[2] << 16 | (uint32_t)data[3] << 24);
     return leave(SUCCESS);
 }
