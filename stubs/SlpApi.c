@@ -131,9 +131,9 @@ static int pair(char *line, long *key, char **value)
     line[strcspn(line, "\r\n")] = 0;
     if (!*line) { return -1; }
     char *eq = strchr(line, '='), *end;
+    *value = eq ? eq + 1 : line;
     if (!eq || eq == line) { return 0; }
     *key = strtol(line, &end, 10);
-    *value = eq + 1;
     return end == eq;
 }
 
