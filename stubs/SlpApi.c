@@ -8,6 +8,7 @@
  * the life of the process. One mutex guards all state; it is released while a lock is waited
  * for and while callbacks run.
  */
+#define _GNU_SOURCE
 #include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -33,8 +34,18 @@ enum { MAKER = 1, MODEL = 2 };
 enum { DRAWER_1 = 1, DRAWER_2 = 2, PULSE_100 = 1, PULSE_200 = 2 };
 enum { FEATURE_FEED = 1, FEATURE_CUT = 2 };
 enum { PRINT_SPEED = 1, PRINT_DENSITY = 2, PROPERTIES = 2 };
+/* Smart label field kinds, in the order of their names */
+enum { TEXT, BARCODE, IMAGE };
+static const char *const kinds[] = { "TEXT", "BARCODE", "IMAGE" };
 
 typedef int (*FncCbStatus)(uint32_t status);
+
+typedef struct Field
+{
+    long map;            /* map id */
+    int kind;
+    char *data;          /* the printed line, NULL: still empty */
+} Field;
 
 typedef struct Printer
 {
@@ -45,6 +56,9 @@ typedef struct Printer
     int lock;            /* handle that holds the lock, 0: free */
     int32_t counter[COUNTERS + 1], total[COUNTERS + 1];
     int32_t property[PROPERTIES + 1];
+    int layout;          /* a smart label layout is loaded */
+    Field *fields;       /* its fields in map id order */
+    int nfields;
     struct Printer *next;
 } Printer;
 
@@ -123,6 +137,22 @@ static void reply(const void *data, uint32_t len, uint32_t *outLen, uint8_t *out
     if (!readFlag || !out) { *outLen = 0; return; }
     if (len < *outLen) { *outLen = len; }
     memcpy(out, data, *outLen);
+}
+
+/* Drops a loaded smart label layout with its field data. */
+static void drop(Printer *p)
+{
+    for (int i = 0; i < p->nfields; i++) { free(p->fields[i].data); }
+    free(p->fields);
+    p->fields = NULL;
+    p->nfields = 0;
+    p->layout = 0;
+}
+
+static int byMap(const void *a, const void *b)
+{
+    long x = ((const Field *)a)->map, y = ((const Field *)b)->map;
+    return (x > y) - (x < y);
 }
 
 /* Splits a line "<decimal key>=<value>" of a file; 0: malformed, -1: empty line. */
@@ -316,6 +346,7 @@ int ResetPrinter(int id)
     if (err) { return err; }
     h->printer->asb &= ~(uint32_t)(ASB_DRAWER_KICK | ASB_PRINT_SUCCESS);
     h->printer->mode = MODE_MARK;
+    drop(h->printer);
     return changed(h->printer, SUCCESS);
 }
 
@@ -488,4 +519,129 @@ int SetProperty(int id, const void *devmode, uint8_t which, const uint8_t *data,
     if (!data || *size != 4) { return leave(ERR_PARAM); }
     h->printer->property[i] = (int32_t)(data[0] | data[1] << 8 | data[2] << 16 | (uint32_t)data[3] << 24);
     return leave(SUCCESS);
+}
+
+/* ---[Smart Label]--- */
+
+/* A layout file: lines "<map id>=<TEXT|BARCODE|IMAGE>". */
+int SendSmartLabelFile(int id, const char *path)
+{
+    Handle *h;
+    int err = enter(id, 1, &h);
+    if (err) { return err; }
+    FILE *f = path ? fopen(path, "r") : NULL;
+    if (!f) { return leave(ERR_NOT_FOUND); }
+    Field *fields = NULL;
+    int n = 0;
+    char line[256], *value;
+    long map;
+    while (!err && fgets(line, sizeof line, f))
+    {
+        int kind = pair(line, &map, &value);
+        if (kind < 0) { continue; }
+        int k = IMAGE;
+        while (k >= 0 && strcmp(value, kinds[k]) != 0) { k--; }
+        if (!kind || k < 0) { err = ERR_PARAM; continue; }
+        fields = realloc(fields, (n + 1) * sizeof *fields);
+        fields[n++] = (Field){ map, k, NULL };
+    }
+    fclose(f);
+    if (err) { free(fields); return leave(err); }
+    qsort(fields, n, sizeof *fields, byMap);
+    drop(h->printer);
+    h->printer->layout = 1;
+    h->printer->fields = fields;
+    h->printer->nfields = n;
+    return leave(SUCCESS);
+}
+
+/* Takes the mutex and finds the field mapId of a kind in the loaded layout; on an error the
+ * mutex is released again. */
+static int field(int id, int map, int kind, Field **out)
+{
+    Handle *h;
+    int err = enter(id, 1, &h);
+    if (err) { return err; }
+    Printer *p = h->printer;
+    if (!p->layout) { return leave(ERR_NOT_FOUND); }
+    for (int i = 0; i < p->nfields; i++)
+    {
+        if (p->fields[i].map == map && p->fields[i].kind == kind) { *out = &p->fields[i]; return SUCCESS; }
+    }
+    return leave(ERR_PARAM);
+}
+
+/* Fills a field with the line it prints (taken over) and releases the mutex. */
+static int fill(Field *f, char *line)
+{
+    free(f->data);
+    f->data = line;
+    return leave(SUCCESS);
+}
+
+int ReplaceSmartLabelTextData(int id, int map, const char *text)
+{
+    Field *f;
+    int err = field(id, map, TEXT, &f);
+    if (err) { return err; }
+    if (!text) { return leave(ERR_PARAM); }
+    return fill(f, strdup(text));
+}
+
+/* Barcode data of two areas: "B<digits>C<digits>". */
+int ReplaceSmartLabelBarcodeData(int id, int map, const char *data)
+{
+    Field *f;
+    int err = field(id, map, BARCODE, &f);
+    if (err) { return err; }
+    const char *digits = "0123456789";
+    int b = data && data[0] == 'B' ? (int)strspn(data + 1, digits) : 0;
+    const char *c = b ? data + 1 + b : "";
+    size_t n = c[0] == 'C' ? strspn(c + 1, digits) : 0;
+    if (!n || c[1 + n]) { return leave(ERR_PARAM); }
+    char *line;
+    asprintf(&line, "B%.*s C%s", b, data + 1, c + 1);
+    return fill(f, line);
+}
+
+/* A bitmap file: it must begin with "BM". */
+int ReplaceSmartLabelImageData(int id, int map, const char *path)
+{
+    Field *f;
+    int err = field(id, map, IMAGE, &f);
+    if (err) { return err; }
+    FILE *in = path ? fopen(path, "rb") : NULL;
+    if (!in) { return leave(ERR_NOT_FOUND); }
+    char magic[2] = { 0 };
+    size_t got = fread(magic, 1, 2, in);
+    fseek(in, 0, SEEK_END);
+    long size = ftell(in);
+    fclose(in);
+    if (got != 2 || magic[0] != 'B' || magic[1] != 'M') { return leave(ERR_PARAM); }
+    char *line;
+    asprintf(&line, "%s %ld", path, size);
+    return fill(f, line);
+}
+
+/* Prints the label: one line a field, appended to the file $SLP_PAPER names, else stdout. */
+int PrintSmartLabelImageData(int id, int timeout, uint8_t option)
+{
+    (void)timeout; (void)option;
+    Handle *h;
+    int err = enter(id, 1, &h);
+    if (err) { return err; }
+    Printer *p = h->printer;
+    if (!p->layout) { return leave(ERR_NOT_FOUND); }
+    for (int i = 0; i < p->nfields; i++)
+    {
+        if (!p->fields[i].data) { return leave(ERR_PARAM); }
+    }
+    const char *paper = getenv("SLP_PAPER");
+    FILE *out = paper ? fopen(paper, "a") : stdout;
+    if (!out) { return leave(ERR_NOT_FOUND); }
+    for (int i = 0; i < p->nfields; i++) { fprintf(out, "%s\n", p->fields[i].data); }
+    if (paper) { fclose(out); } else { fflush(out); }
+    count(p, LABEL, 1);
+    p->asb |= ASB_PRINT_SUCCESS;
+    return changed(p, SUCCESS);
 }
