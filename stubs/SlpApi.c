@@ -461,14 +461,23 @@ int ControlFeature(int id, uint8_t feature, int32_t arg1, int32_t arg2)
     return leave(SUCCESS);
 }
 
+/* Takes the mutex for a device call and opens a file of "<key>=<value>" lines; on an error the
+ * mutex is released again. */
+static int load(int id, const char *path, Handle **h, FILE **f)
+{
+    int err = enter(id, 1, h);
+    if (err) { return err; }
+    *f = path ? fopen(path, "r") : NULL;
+    return *f ? SUCCESS : leave(ERR_NOT_FOUND);
+}
+
 /* A settings file: lines "<property id>=<decimal value>", applied all or none. */
 int SendDataFile(int id, const char *path)
 {
     Handle *h;
-    int err = enter(id, 1, &h);
+    FILE *f;
+    int err = load(id, path, &h, &f);
     if (err) { return err; }
-    FILE *f = path ? fopen(path, "r") : NULL;
-    if (!f) { return leave(ERR_NOT_FOUND); }
     int32_t values[PROPERTIES + 1];
     memcpy(values, h->printer->property, sizeof values);
     char line[256], *value, *end;
@@ -527,10 +536,9 @@ int SetProperty(int id, const void *devmode, uint8_t which, const uint8_t *data,
 int SendSmartLabelFile(int id, const char *path)
 {
     Handle *h;
-    int err = enter(id, 1, &h);
+    FILE *f;
+    int err = load(id, path, &h, &f);
     if (err) { return err; }
-    FILE *f = path ? fopen(path, "r") : NULL;
-    if (!f) { return leave(ERR_NOT_FOUND); }
     Field *fields = NULL;
     int n = 0;
     char line[256], *value;
