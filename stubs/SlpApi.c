@@ -108,7 +108,7 @@ static uint32_t status(const Printer *p)
 
 /* The printer's status changed: releases the mutex, then calls every callback registered on
  * the printer with the new status. */
-static int changed(Printer *p, int err)
+static int changed(Printer *p)
 {
     uint32_t asb = status(p);
     int n = 0;
@@ -122,7 +122,7 @@ static int changed(Printer *p, int err)
     pthread_mutex_unlock(&mu);
     for (int i = 0; i < n; i++) { calls[i](asb); }
     free(calls);
-    return err;
+    return SUCCESS;
 }
 
 static void count(Printer *p, int index, int32_t n)
@@ -347,7 +347,7 @@ int ResetPrinter(int id)
     h->printer->asb &= ~(uint32_t)(ASB_DRAWER_KICK | ASB_PRINT_SUCCESS);
     h->printer->mode = MODE_MARK;
     drop(h->printer);
-    return changed(h->printer, SUCCESS);
+    return changed(h->printer);
 }
 
 int PowerOff(int id)
@@ -356,7 +356,7 @@ int PowerOff(int id)
     int err = enter(id, 0, &h);
     if (err) { return err; }
     h->printer->off = 1;
-    return changed(h->printer, SUCCESS);
+    return changed(h->printer);
 }
 
 int SetCallback(int id, FncCbStatus callback)
@@ -442,7 +442,7 @@ int OpenDrawer(int id, uint8_t drawer, uint8_t pulse)
     }
     h->printer->asb |= ASB_DRAWER_KICK;
     count(h->printer, DRAWER, 1);
-    return changed(h->printer, SUCCESS);
+    return changed(h->printer);
 }
 
 int ControlFeature(int id, uint8_t feature, int32_t arg1, int32_t arg2)
@@ -651,5 +651,5 @@ int PrintSmartLabelImageData(int id, int timeout, uint8_t option)
     if (paper) { fclose(out); } else { fflush(out); }
     count(p, LABEL, 1);
     p->asb |= ASB_PRINT_SUCCESS;
-    return changed(p, SUCCESS);
+    return changed(p);
 }
