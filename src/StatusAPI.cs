@@ -62,9 +62,9 @@ namespace ALVIRIO.SDK.SlpRt
         /// </summary>
         public StatusAPI()
         {
-            // Any exception during setup is swallowed, so construction never throws. If it fails
-            // before the delegate is created, _fncCbStatus stays null and SetStatusBack later
-            // reports ERR_ABORT with a warning.
+            // Construction never throws: an exception during setup is traced as a warning and
+            // kept as ERR_ABORT in LastError. If it fails before the delegate is created,
+            // _fncCbStatus stays null and SetStatusBack later reports ERR_ABORT with a warning.
             try
             {
                 // The GUID's hash code goes into every trace prefix, which tells apart several
@@ -75,7 +75,7 @@ namespace ALVIRIO.SDK.SlpRt
                 //[AsynchStatus Callback messagehandler] This handler is Asynch Callback.
                 _fncCbStatus = new FncCbStatus(OnStatusCallback);
             }
-            catch { }
+            catch (Exception e) { TraceWarning(StringTable.Get(0x1ea), e.ToString()); _error = ErrorCode.ERR_ABORT; }
         }
 
         #region ---[StatusCallback eventhandler]---
@@ -1261,7 +1261,10 @@ namespace ALVIRIO.SDK.SlpRt
             // This runs inside the native callback. A tracing failure cannot escape from here,
             // because the Trace helpers swallow their own exceptions.
             TraceCallback(StringTable.Get(0x15ca), status); // CallBack.
-            if (null != this.StatusCallback)
+            // The event is read once, so a subscriber leaving on another thread cannot turn it
+            // null between the check and the call.
+            StatusCallbackHandler handler = this.StatusCallback;
+            if (null != handler)
             {
                 // _blocking only rate-limits the trace: the "no subscriber" message is written
                 // once per stretch without subscribers. The flag is re-armed as soon as a
@@ -1269,7 +1272,7 @@ namespace ALVIRIO.SDK.SlpRt
                 if (false == _blocking) { _blocking = true; }
                 // The event is raised on whatever thread the native layer uses for the callback,
                 // so subscribers must marshal to their own thread themselves.
-                this.StatusCallback(ConvertStatus(status));
+                handler(ConvertStatus(status));
             }
             else { if (_blocking) { TraceLeave(StringTable.Get(0x15ea)); _blocking = false; } }
             // The native layer always receives 0, whether or not anyone handled the status.

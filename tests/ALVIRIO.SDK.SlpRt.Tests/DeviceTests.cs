@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ALVIRIO.SDK.SlpRt.Tests
@@ -76,7 +77,8 @@ namespace ALVIRIO.SDK.SlpRt.Tests
             StatusAPI api = Open("SLP-callback");
             Assert.Equal(ErrorCode.ERR_PARAM, api.SetStatusBack());
             List<ASB> seen = new List<ASB>();
-            api.StatusCallback += status => seen.Add(status);
+            StatusAPI.StatusCallbackHandler record = status => seen.Add(status);
+            api.StatusCallback += record;
             Assert.Equal(ErrorCode.SUCCESS, api.SetStatusBack());
             Assert.Equal(new[] { (ASB)0 }, seen);
             api.OpenDrawer(Drawer.DRAWER_1, Pulse.PULSE_100);
@@ -84,6 +86,16 @@ namespace ALVIRIO.SDK.SlpRt.Tests
             Assert.Equal(ErrorCode.SUCCESS, api.CancelStatusBack());
             api.OpenDrawer(Drawer.DRAWER_1, Pulse.PULSE_100);
             Assert.Equal(2, seen.Count);
+            // The last subscriber may leave while the printer reports a status.
+            Assert.Equal(ErrorCode.SUCCESS, api.SetStatusBack());
+            bool done = false;
+            Task leaving = Task.Run(() =>
+            {
+                while (!done) { api.StatusCallback -= record; api.StatusCallback += record; }
+            });
+            for (int i = 0; i < 5000; i++) { api.OpenDrawer(Drawer.DRAWER_1, Pulse.PULSE_100); }
+            done = true;
+            leaving.Wait();
             api.CloseMonPrinter();
         }
 
