@@ -150,7 +150,7 @@ namespace ALVIRIO.SDK.SlpRt
                 TraceUp(StringTable.Get(0x3e), lStatus);
                 // On failure lStatus stays 0, so the returned ASB is the all-clear-bits value
                 // rather than an error indication.
-                return ConvertStatus((uint)lStatus);
+                return ConvertStatus(lStatus);
             }
         }
 
@@ -589,8 +589,8 @@ namespace ALVIRIO.SDK.SlpRt
                 // When type is true, 0x80 is added to the counter id. For example, index 3 is sent
                 // as 0x83, and 3 is sent as 3 when type is false. The traced value and the sent
                 // value are computed the same way, so they always match.
-                TraceEnter(StringTable.Get(0xa42), _devhandle, type ? (ushort)((int)index + 0x80) : (ushort)(int)index);
-                err = (ErrorCode)SlpNative.GetPrnCounter(_devhandle, type ? (ushort)((int)index + 0x80) : (ushort)(int)index, ref data);
+                TraceEnter(StringTable.Get(0xa42), _devhandle, type ? (ushort)((int)index + 0x80) : (ushort)index);
+                err = (ErrorCode)SlpNative.GetPrnCounter(_devhandle, type ? (ushort)((int)index + 0x80) : (ushort)index, ref data);
             }
             catch (Exception e) { TraceWarning(StringTable.Get(0x1ea), e.ToString()); err = ErrorCode.ERR_ABORT; }
             if (ErrorCode.SUCCESS != err && ErrorCode.ERR_ABORT != err) { TraceWarning(StringTable.Get(0x260), err); }
@@ -635,9 +635,9 @@ namespace ALVIRIO.SDK.SlpRt
             ErrorCode err = ErrorCode.ERR_ABORT;
             try
             {
-                TraceEnter(StringTable.Get(0xad0), _devhandle, (ushort)(int)index);
+                TraceEnter(StringTable.Get(0xad0), _devhandle, (ushort)index);
                 // Reset always sends the plain id; no 0x80 variant exists for reset.
-                err = (ErrorCode)SlpNative.SetPrnCounter(_devhandle, (ushort)(int)index);
+                err = (ErrorCode)SlpNative.SetPrnCounter(_devhandle, (ushort)index);
             }
             catch (Exception e) { TraceWarning(StringTable.Get(0x1ea), e.ToString()); err = ErrorCode.ERR_ABORT; }
             if (ErrorCode.SUCCESS != err && ErrorCode.ERR_ABORT != err) { TraceWarning(StringTable.Get(0x260), err); }
@@ -1289,8 +1289,7 @@ namespace ALVIRIO.SDK.SlpRt
             TraceCallback(StringTable.Get(0x15ca), status); // CallBack.
             // A plain cast: every bit of the native status word is kept in ASB without any range
             // or flag checking.
-            ASB istatus = (ASB)status;
-            return istatus;
+            return (ASB)status;
         }
 
         /// <summary>
