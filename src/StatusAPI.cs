@@ -214,7 +214,7 @@ namespace ALVIRIO.SDK.SlpRt
         public ErrorCode OpenMonPrinter(OpenType type, string name)
         {
             //Devicename has assumed to be Null char.
-            if (name != null) { _device = string.Copy(name); TraceDown(StringTable.Get(0x8c), type, name); }
+            if (name != null) { _device = name; TraceDown(StringTable.Get(0x8c), type, name); }
             else { TraceDown(StringTable.Get(0xb8), type); }
 
             // ERR_OPENED is the result both when the object is already open and when the native
@@ -275,7 +275,7 @@ namespace ALVIRIO.SDK.SlpRt
             TraceUp(StringTable.Get(0x30e), err, _devhandle);
             // On any failure the device name used in trace prefixes is reset, so later messages no
             // longer show the name that failed to open.
-            if (ErrorCode.SUCCESS != err) { _error = err; _device = string.Copy(StringTable.Get(0x342)); }
+            if (ErrorCode.SUCCESS != err) { _error = err; _device = StringTable.Get(0x342); }
             return err;
         }
 
@@ -295,7 +295,7 @@ namespace ALVIRIO.SDK.SlpRt
             catch (Exception e) { TraceWarning(StringTable.Get(0x1ea), e.ToString()); err = ErrorCode.ERR_ABORT; }
             // The handle and device name are cleared only when the native close succeeds. After a
             // failed close, IsValid still reports true.
-            if (ErrorCode.SUCCESS == err) { _devhandle = 0; _device = string.Copy(StringTable.Get(0x342)); }
+            if (ErrorCode.SUCCESS == err) { _devhandle = 0; _device = StringTable.Get(0x342); }
             else if (ErrorCode.ERR_ABORT != err) { TraceWarning(StringTable.Get(0x260), err); }
             //ErrorSave
             if (ErrorCode.SUCCESS != err) { _error = err; }
